@@ -1,0 +1,42 @@
+-- Stand-in for an IDC database written by the data collector, which can't be had here:
+-- only the tables and columns that DevUse reads, and a few rows of one session.
+-- sqlite3 idc.db < stubs/idc_sample.sql
+CREATE TABLE INPUTS (ID_INPUT INTEGER, SESSION_ID INTEGER, INPUT_NAME TEXT, INPUT_DESCRIPTION TEXT, GUID TEXT);
+CREATE TABLE COUNTERS_STRING_TIME_DATA (ID_INPUT INTEGER, SESSION_ID INTEGER, MEASUREMENT_TIME DATETIME, PRIVATE_DATA INTEGER, VALUE TEXT);
+CREATE TABLE COUNTERS_ULL_TIME_DATA (ID_INPUT INTEGER, SESSION_ID INTEGER, MEASUREMENT_TIME DATETIME, PRIVATE_DATA INTEGER, VALUE INTEGER);
+CREATE TABLE DB_META_DATA (SESSION_ID INTEGER, KEY TEXT, VALUE TEXT);
+
+INSERT INTO INPUTS VALUES
+    (1, 1, 'DEV_GUID', 'DEVINTERFACE:::DEV_GUID::', 'IN-1'),
+    (2, 1, 'DEVICE_HW_NAME', 'DEVINTERFACE:::DEVICE_HW_NAME::', 'IN-2'),
+    (3, 1, 'DEVICE_FRIENDLY_NAME', 'DEVINTERFACE:::DEVICE_FRIENDLY_NAME::', 'IN-3'),
+    (4, 1, 'STATUS', 'DEVINTERFACE:::STATUS::', 'IN-4'),
+    (5, 1, 'SYSTEMPOWERSTAT(0)', 'OS:::SSTATE_DOWN::', 'IN-5'),
+    (6, 1, 'SYSTEMPOWERSTAT(1)', 'OS:::SSTATE_UP::', 'IN-6'),
+    (7, 1, '2_IN_1_STATE', 'DEVINTERFACE:::2_IN_1_STATE::', 'IN-7');
+
+-- device events: STATUS 1 inserted, 2 removed, 4 present; PRIVATE_DATA tells devices apart at one time
+INSERT INTO COUNTERS_STRING_TIME_DATA VALUES
+    (1, 1, '2026-11-02 08:00:00', 1, '{KBD}'), (2, 1, '2026-11-02 08:00:00', 1, 'USB\VID_046D'), (3, 1, '2026-11-02 08:00:00', 1, 'Keyboard'),
+    (1, 1, '2026-11-02 08:10:00', 2, '{MOUSE}'), (2, 1, '2026-11-02 08:10:00', 2, 'USB\VID_045E'), (3, 1, '2026-11-02 08:10:00', 2, 'Mouse'),
+    (1, 1, '2026-11-02 08:30:00', 1, '{KBD}'), (2, 1, '2026-11-02 08:30:00', 1, 'USB\VID_046D'), (3, 1, '2026-11-02 08:30:00', 1, 'Keyboard'),
+    (1, 1, '2026-11-02 09:00:00', 3, '{CAM}'), (2, 1, '2026-11-02 09:00:00', 3, 'USB\VID_0C45'), (3, 1, '2026-11-02 09:00:00', 3, 'Camera'),
+    (1, 1, '2026-11-02 10:00:00', 2, '{MOUSE}'), (2, 1, '2026-11-02 10:00:00', 2, 'USB\VID_045E'), (3, 1, '2026-11-02 10:00:00', 2, 'Mouse'),
+    (1, 1, '2026-11-02 10:15:00', 1, '{KBD}'), (2, 1, '2026-11-02 10:15:00', 1, 'USB\VID_046D'), (3, 1, '2026-11-02 10:15:00', 1, 'Keyboard'),
+    (1, 1, '2026-11-02 10:45:00', 1, '{KBD}'), (2, 1, '2026-11-02 10:45:00', 1, 'USB\VID_046D'), (3, 1, '2026-11-02 10:45:00', 1, 'Keyboard');
+
+INSERT INTO COUNTERS_ULL_TIME_DATA VALUES
+    (4, 1, '2026-11-02 08:00:00', 1, 1),
+    (4, 1, '2026-11-02 08:10:00', 2, 4),
+    (4, 1, '2026-11-02 08:30:00', 1, 2),
+    (4, 1, '2026-11-02 09:00:00', 3, 2),
+    (5, 1, '2026-11-02 09:10:00', 0, 0),
+    (6, 1, '2026-11-02 09:40:00', 0, 1),
+    (4, 1, '2026-11-02 10:00:00', 2, 4),
+    (4, 1, '2026-11-02 10:15:00', 1, 1),
+    (4, 1, '2026-11-02 10:45:00', 1, 2),
+    (7, 1, '2026-11-02 09:30:00', 0, 2),
+    (7, 1, '2026-11-02 08:05:00', 0, 3),
+    (7, 1, '2026-11-02 10:20:00', 0, 1);
+
+INSERT INTO DB_META_DATA VALUES (1, 'CLOSE_TIME_LOCAL', '2026-11-02 11:00:00');
