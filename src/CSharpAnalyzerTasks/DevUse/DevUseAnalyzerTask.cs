@@ -246,7 +246,7 @@ namespace DevUseAnalyzer
                             
                             // generate and hash device unique id
                             int this_device_unique_id = new
-                                VTuple<string, string> (guid, hw_name).GetHashCode();
+                                ValueTuple<string, string> (guid, hw_name).GetHashCode();
                             last_ts = ts;
                             int seen_index = -1;
 
