@@ -13,7 +13,7 @@ namespace DevUseAnalyzer
         public const string V8DEVUSE2IN1 = "V8DEVUSE2IN1";
         public const string ID = "V8DEVUSE";
         public DevUseAnalyzerTask(List<string> dependencies, string paramString = null)
-            : base("V8DEVUSE", dependencies, paramString)
+            : base(ID, dependencies, paramString)
         {
 
         }
@@ -250,14 +250,14 @@ namespace DevUseAnalyzer
                             last_ts = ts;
                             int seen_index = -1;
 
-                            if (r["Dev_GUID"].ToString().Equals(KEY_STATE_DOWN.ToString()))
+                            if (guid.Equals(KEY_STATE_DOWN))
                             {
                                 foreach (DevUseKnownDevicesRow x in devices)
                                 {
                                     x.powerstat(true, ts);
                                 }
                             }
-                            else if (!r["Dev_GUID"].ToString().Equals(KEY_STATE_UP.ToString()))
+                            else if (!guid.Equals(KEY_STATE_UP))
                             {
                                 bool is_present = (seen_index = devices.
                                     FindIndex(delegate (DevUseKnownDevicesRow o)
